@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CellTool
+{
+    public partial class App : Application
+    {
+    }
+}
