@@ -77,14 +77,15 @@ namespace CellTool
             _pages[NavSplit] = new SplitPage();
             _pages[NavBatch] = new BatchPage();
             _pages[NavSummary] = new SummaryPage();
+            _pages[NavBuild] = new BuildPage();
 
             _bars[NavHome] = BarHome;
             _bars[NavAnalyze] = BarAnalyze;
             _bars[NavSplit] = BarSplit;
             _bars[NavBatch] = BarBatch;
             _bars[NavSummary] = BarSummary;
-            // Rename and Build get highlight bars even though their group is hidden and they have
-            // no page, so selecting them would show an empty host.
+            // Rename and Build get highlight bars even though their group is hidden; Rename has no
+            // page, so selecting it would show an empty host.
             _bars[NavRename] = BarRename;
             _bars[NavBuild] = BarBuild;
 
@@ -126,8 +127,8 @@ namespace CellTool
                     _bars[btn].Background = isSel ? accent : transparent;
             }
 
-            // A button with no page, such as NavRename or NavBuild, clears the host instead of
-            // keeping the previous page.
+            // A button with no page, such as NavRename, clears the host instead of keeping the
+            // previous page.
             PageHost.Content = _pages.ContainsKey(sel) ? _pages[sel] : null;
         }
 
