@@ -87,20 +87,12 @@ public class JobTests
     public void BuildAll_MakesOneWorkbookPerNamedColumn()
     {
         var dir = Dir();
-        var cfg = Path.Combine(dir, "codes.xlsx");
-        using (var b = new XLWorkbook())
+        var cfg = Book(dir, "codes.xlsx", ws =>
         {
-            var ws = b.AddWorksheet("s");
             ws.Cell(1, 1).Value = "M1"; ws.Cell(2, 1).Value = "P1-01"; ws.Cell(3, 1).Value = "P1-02"; ws.Cell(4, 1).Value = "P2-01";
             ws.Cell(1, 3).Value = "M2"; ws.Cell(2, 3).Value = "Q-1";
-            b.SaveAs(cfg);
-        }
-        var tpl = Path.Combine(dir, "tpl.xlsx");
-        using (var b = new XLWorkbook())
-        {
-            b.AddWorksheet("s").Cell(1, 1).Value = "套管";
-            b.SaveAs(tpl);
-        }
+        });
+        var tpl = Book(dir, "tpl.xlsx", ws => ws.Cell(1, 1).Value = "套管");
         var outDir = Path.Combine(dir, "out");
 
         var made = Builder.BuildAll(cfg, tpl, outDir);
@@ -121,13 +113,7 @@ public class JobTests
     public void Renamer_RenamesInOrderAndWritesGbkList()
     {
         var dir = Dir();
-        var cfg = Path.Combine(Dir(), "codes.xlsx");
-        using (var b = new XLWorkbook())
-        {
-            var ws = b.AddWorksheet("s");
-            ws.Cell(6, 1).Value = "模块"; ws.Cell(6, 2).Value = "01"; ws.Cell(7, 2).Value = "02";
-            b.SaveAs(cfg);
-        }
+        var cfg = Book(Dir(), "codes.xlsx", ws => { ws.Cell(6, 1).Value = "模块"; ws.Cell(6, 2).Value = "01"; ws.Cell(7, 2).Value = "02"; });
         Write(dir, "1.xlsx", "one");
         Write(dir, "2.xlsx", "two");
 

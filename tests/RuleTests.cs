@@ -133,16 +133,9 @@ public class RuleTests
     public void BuildAll_GroupsOnlyAdjacentFronts_DropsBadCodes_StopsAtBlank()
     {
         var dir = Dir();
-        var cfg = Path.Combine(dir, "codes.xlsx");
-        using (var b = new XLWorkbook())
-        {
-            var ws = b.AddWorksheet("s");
-            var col = new[] { "M", "X-1", "NODASH", "W-", "Y-1", "X-2", "", "Z-9" };
-            for (int i = 0; i < col.Length; i++) ws.Cell(i + 1, 1).Value = col[i];
-            b.SaveAs(cfg);
-        }
-        var tpl = Path.Combine(dir, "tpl.xlsx");
-        using (var b = new XLWorkbook()) { b.AddWorksheet("s"); b.SaveAs(tpl); }
+        var col = new[] { "M", "X-1", "NODASH", "W-", "Y-1", "X-2", "", "Z-9" };
+        var cfg = Book(dir, "codes.xlsx", ws => { for (int i = 0; i < col.Length; i++) ws.Cell(i + 1, 1).Value = col[i]; });
+        var tpl = Book(dir, "tpl.xlsx", _ => { });
 
         using var book = new XLWorkbook(Assert.Single(Builder.BuildAll(cfg, tpl, dir)));
         var s = book.Worksheets.First();

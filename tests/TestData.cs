@@ -1,3 +1,5 @@
+using ClosedXML.Excel;
+
 namespace CellTool.Tests;
 
 /// <summary>Writes the tester CSVs and temp folders the engine tests run on.</summary>
@@ -31,6 +33,16 @@ internal static class TestData
     {
         var p = Path.Combine(dir, name);
         File.WriteAllText(p, text);
+        return p;
+    }
+
+    /// <summary>Saves a one-sheet workbook filled by <paramref name="fill"/>.</summary>
+    public static string Book(string dir, string name, Action<IXLWorksheet> fill)
+    {
+        var p = Path.Combine(dir, name);
+        using var b = new XLWorkbook();
+        fill(b.AddWorksheet("s"));
+        b.SaveAs(p);
         return p;
     }
 
