@@ -22,9 +22,14 @@ internal static class TestData
     public static string Csv(int from, int to, int end = 40, string head = Head)
         => head + "\n" + string.Join("\n", Enumerable.Range(from, to - from + 1).Select(t => Row(t, end))) + "\n";
 
+    /// <summary>One temp folder a test run, removed when the run ends.</summary>
+    static readonly string Root = Path.Combine(Path.GetTempPath(), "celltool-" + Guid.NewGuid().ToString("N"));
+
+    static TestData() => AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (Directory.Exists(Root)) Directory.Delete(Root, true); };
+
     public static string Dir()
     {
-        var d = Path.Combine(Path.GetTempPath(), "celltool-" + Guid.NewGuid().ToString("N"));
+        var d = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(d);
         return d;
     }
