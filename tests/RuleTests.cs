@@ -112,6 +112,21 @@ public class RuleTests
     }
 
     [Fact]
+    public void RunFolder_MergedGroupDeletesOnlyItsMembersOldParts()
+    {
+        var dir = Dir();
+        var split = Path.Combine(dir, "parts");
+        Write(dir, "b.csv", Csv(31, 60));
+        Batch.RunFolder(dir, split, 10, 10.0, 1.0, 0.01, 0.01, 20.0, 100);
+        Assert.True(File.Exists(Path.Combine(split, "b_analyzed-1.csv")));
+        var other = Write(split, "b-x_analyzed-1.csv", "");
+        Write(dir, "a.csv", Csv(0, 30));
+        Batch.RunFolder(dir, split, 10, 10.0, 1.0, 0.01, 0.01, 20.0, 100);
+        Assert.Empty(Directory.GetFiles(split, "b_analyzed-*.csv"));
+        Assert.True(File.Exists(other));
+    }
+
+    [Fact]
     public void SplitFile_ChunkLargerThanFile_GivesOnePart_AndMissingSourceThrows()
     {
         var dir = Dir();
@@ -154,6 +169,17 @@ public class RuleTests
         for (int i = 1; i <= files; i++) Write(dir, i + ".xlsx", "");
         var list = Enumerable.Range(1, codes).Select(i => new CodeEntry("M", i.ToString())).ToList();
         Assert.Equal(kind, Renamer.Plan(dir, list).Kind);
+    }
+
+    [Fact]
+    public void TargetXlsx_PairsNumberedFilesByNumber()
+    {
+        var dir = Dir();
+        for (int i = 1; i <= 12; i++) Write(dir, i + ".xlsx", i.ToString());
+        var codes = Enumerable.Range(1, 12).Select(i => new CodeEntry("M", i.ToString())).ToList();
+        Renamer.DoRename(dir, Renamer.TargetXlsx(dir).Zip(codes).ToList());
+        Assert.All(codes, c => Assert.Equal(c.Num, File.ReadAllText(Path.Combine(dir, "M-" + c.Num + ".xlsx"))));
+        Assert.Contains("ren 10.xlsx M-10.xlsx", File.ReadAllText(Path.Combine(dir, "批量更改Excel名称.txt")));
     }
 
     [Fact]

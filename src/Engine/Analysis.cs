@@ -45,9 +45,9 @@ namespace CellTool.Engine
                 // Fixed ten decimals with trailing zeros and the dot removed, e.g. 2.5 -> "2.5",
                 // 3.0 -> "3", always with '.' as separator.
                 var t = fj.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
-                // Catches values that round to zero, e.g. -0.00000000001 becomes "-" after
+                // Catches values that round to zero, e.g. -0.00000000001 becomes "-0" after
                 // trimming and is written as "0".
-                if (t.Length == 0 || t == "-") return "0";
+                if (t.Length == 0 || t == "-" || t == "-0") return "0";
                 return t;
             }
             if (srcs == null || srcs.Length == 0) return "ERROR: 未指定源文件";

@@ -112,12 +112,12 @@ public static class Batch
                 {
                     var stale = Path.Combine(folder, Path.GetFileNameWithoutExtension(g[i]) + "_analyzed.csv");
                     try { if (File.Exists(stale)) { File.Delete(stale); onFile?.Invoke($"清理旧的单独分析 {Path.GetFileName(stale)}"); } }
-                    catch { }
+                    catch (Exception ex) { onFile?.Invoke($"清理旧的单独分析 {Path.GetFileName(stale)} 失败: {ex.Message}"); }
                     if (!string.IsNullOrEmpty(splitDir))
                     {
-                        var sib = Path.GetFileNameWithoutExtension(g[i]);
-                        // Split parts of former single-file analyses would otherwise stay next to
-                        // the merged group's parts.
+                        var sib = Path.GetFileNameWithoutExtension(stale);
+                        // Split parts of former single-file analyses are named after their analyzed
+                        // stem and would otherwise stay next to the merged group's parts.
                         foreach (var s in Directory.GetFiles(splitDir!, sib + "-*.csv"))
                             try { File.Delete(s); } catch { }
                     }

@@ -115,8 +115,10 @@ public static class Builder
 
         string outFile = Sanitize(outName);
         string full = Path.Combine(saveDir, outFile + ".xlsx");
-        // SaveAs overwrites, so two columns with the same sanitized name leave only the last
-        // workbook, yet both paths are listed.
+        // A second column with the same sanitized name gets "(2)", "(3)"... so SaveAs does not
+        // overwrite a workbook this call already made.
+        for (int k = 2; made.Contains(full, StringComparer.OrdinalIgnoreCase); k++)
+            full = Path.Combine(saveDir, outFile + "(" + k + ").xlsx");
         book.SaveAs(full);
         made.Add(full);
     }

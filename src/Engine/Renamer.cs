@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 
 namespace CellTool.Engine;
@@ -45,10 +46,9 @@ public static class Renamer
             string name = Path.GetFileName(f);
             if (name.ToLowerInvariant().EndsWith(".xlsx")) list.Add(name);
         }
-        // Default string sort is culture-aware, so "10.xlsx" sorts before "2.xlsx"; the
-        // file-to-code pairing relies on this order.
-        list.Sort();
-        return list;
+        // Digit runs compare by number, so "2.xlsx" sorts before "10.xlsx"; the file-to-code
+        // pairing and the "ren <index>.xlsx" list rely on this order.
+        return list.OrderBy(n => Regex.Replace(n, @"\d+", m => m.Value.PadLeft(20, '0'))).ToList();
     }
 
     public static (string Kind, object? Payload) Plan(string folder, List<CodeEntry> codes)
