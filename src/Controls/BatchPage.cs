@@ -30,7 +30,7 @@ public partial class BatchPage : UserControl
         if (!Directory.Exists(folder)) { Log("分析目录不存在：" + folder); return; }
 
         // Falls back to 1000000 when the box is blank, not an integer, or zero or negative.
-        long chunk = 1000000;
+        long chunk = Engine.Split.DefChunk;
         if (long.TryParse(ChunkBox.Text.Trim(),
             System.Globalization.NumberStyles.Integer,
             System.Globalization.CultureInfo.InvariantCulture, out long cw) && cw > 0)
@@ -40,7 +40,10 @@ public partial class BatchPage : UserControl
         Log("处理中，请稍候...");
         // Each live line from the worker goes through PushLive and shows up at once. Log lines
         // wait for the 80 ms queue, so the two kinds can interleave.
-        System.Threading.Tasks.Task.Run(() => Engine.Batch.RunFolder(folder, folder, chunk, 10.0, 1.0, 0.01, 0.01, 20.0, 100, r => PushLive(r)))
+        System.Threading.Tasks.Task.Run(() => Engine.Batch.RunFolder(folder, folder, chunk,
+                Engine.Analysis.DefAmplitude, Engine.Analysis.DefAnchorThreshold, Engine.Analysis.DefAnchorRun,
+                Engine.Analysis.DefAnchorBackRows, Engine.Analysis.DefWindowSeconds, Engine.Analysis.DefPadRows,
+                r => PushLive(r)))
             .ContinueWith(t =>
         {
             // Inputs are reset after both success and failure.
