@@ -63,8 +63,8 @@ public static class Builder
     private static double _fontSize = 12;
     private static bool _fontBold;
     private static string _fill = "";
-    private static int _hAlign;
-    private static int _vAlign;
+    private static XLAlignmentHorizontalValues _hAlign;
+    private static XLAlignmentVerticalValues _vAlign;
 
     private static void LoadStyle(string templatePath)
     {
@@ -74,9 +74,9 @@ public static class Builder
         _fontName = cell.Style.Font.FontName;
         _fontSize = cell.Style.Font.FontSize;
         _fontBold = cell.Style.Font.Bold;
-        _fill = Argb(cell.Style.Fill.BackgroundColor);
-        _hAlign = (int)cell.Style.Alignment.Horizontal;
-        _vAlign = (int)cell.Style.Alignment.Vertical;
+        _fill = RgbHex(cell.Style.Fill.BackgroundColor);
+        _hAlign = cell.Style.Alignment.Horizontal;
+        _vAlign = cell.Style.Alignment.Vertical;
     }
 
     private static void BuildOne(string templatePath, List<CodeGroup> groups, string outName,
@@ -130,9 +130,8 @@ public static class Builder
         if (_fontSize > 0) cell.Style.Font.FontSize = _fontSize;
         cell.Style.Font.Bold = _fontBold;
         if (_fill.Length > 0) cell.Style.Fill.BackgroundColor = XLColor.FromHtml(_fill);
-        // The alignment enum values round-trip through int and byte casts from LoadStyle.
-        cell.Style.Alignment.Horizontal = (XLAlignmentHorizontalValues)(byte)_hAlign;
-        cell.Style.Alignment.Vertical = (XLAlignmentVerticalValues)(byte)_vAlign;
+        cell.Style.Alignment.Horizontal = _hAlign;
+        cell.Style.Alignment.Vertical = _vAlign;
     }
 
     public static string Sanitize(string s)
@@ -145,7 +144,7 @@ public static class Builder
         return sb.ToString();
     }
 
-    private static string Argb(XLColor c)
+    private static string RgbHex(XLColor c)
     {
         try
         {
@@ -188,9 +187,8 @@ public static class Builder
 
     private static string Str(IXLWorksheet ws, int row, int col)
     {
-        var c = ws.Cell(row, col);
-        var v = c.Value;
+        var v = ws.Cell(row, col).Value;
         if (v.IsBlank) return "";
-        return (v.ToString() ?? "").Trim();
+        return v.ToString().Trim();
     }
 }

@@ -114,7 +114,7 @@ public static class Renamer
     {
         var v = ws.Cell(row, col).Value;
         if (v.IsBlank) return "";
-        return (v.ToString() ?? "").Trim();
+        return v.ToString().Trim();
     }
 }
 
