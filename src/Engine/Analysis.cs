@@ -39,12 +39,12 @@ namespace CellTool.Engine
             double? anchorBackRows = null, double? windowSeconds = null,
             double? peakJitter = null, int? padRows = null, int? padAfterRows = null)
         {
-            string Fmt(double fj)
+            string Fmt(double v)
             {
-                if (double.IsNaN(fj)) return "NaN";
+                if (double.IsNaN(v)) return "NaN";
                 // Fixed ten decimals with trailing zeros and the dot removed, e.g. 2.5 -> "2.5",
                 // 3.0 -> "3", always with '.' as separator.
-                var t = fj.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
+                var t = v.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
                 // Catches values that round to zero, e.g. -0.00000000001 becomes "-0" after
                 // trimming and is written as "0".
                 if (t.Length == 0 || t == "-" || t == "-0") return "0";
@@ -68,7 +68,7 @@ namespace CellTool.Engine
             {
                 // With no output path the result goes next to the first source as
                 // "<name>_analyzed.csv".
-                string b = Path.GetFileNameWithoutExtension(srcs[0])!;
+                string b = Path.GetFileNameWithoutExtension(srcs[0]);
                 var d = Path.GetDirectoryName(srcs[0]);
                 dst = Path.Combine(string.IsNullOrEmpty(d) ? "." : d, b + "_analyzed.csv");
             }
@@ -76,7 +76,7 @@ namespace CellTool.Engine
             var cur = new List<double>();
             var vol = new List<double>();
             var tval = new List<double?>();      // null = Time 列空
-            double TimeAt(int i) { var t = tval[i]; return t.HasValue ? t.Value : double.NaN; }
+            double TimeAt(int i) => tval[i] ?? double.NaN;
             var temp = new List<double?>();      // null = 温度列空
             var headOut = new List<string>();
             var perFileHead = new List<int>();   // 每份文件的表头行数
@@ -177,9 +177,8 @@ namespace CellTool.Engine
                 if (t.Value > tMax) { tMax = t.Value; tMaxIdx = i; }
             }
             bool hasMax = tMaxIdx >= 0;
-            double? endTempV = temp[endIdx];
-            double tAtFall = endTempV.HasValue ? endTempV.Value : double.NaN;
-            bool hasEnd = !double.IsNaN(tAtFall);
+            double tEnd = temp[endIdx] ?? double.NaN;
+            bool hasEnd = !double.IsNaN(tEnd);
 
             // 锚点温度
             double tAnchor = double.NaN;
@@ -199,8 +198,7 @@ namespace CellTool.Engine
                     if (double.IsNaN(d1)) d1 = double.PositiveInfinity;
                     if (d1 < d0) { nearIdx++; d0 = d1; }
                 }
-                var lrAnchor = temp[nearIdx];
-                if (lrAnchor.HasValue) tAnchor = lrAnchor.Value;
+                tAnchor = temp[nearIdx] ?? double.NaN;
             }
             bool hasAnchor = !double.IsNaN(tAnchor);
 
@@ -209,12 +207,11 @@ namespace CellTool.Engine
             // Rate = (end temp - anchor temp) / (duration - 20 s). Example: 30 °C at 20 s and 45
             // °C at end with a 50 s duration gives 15 / 30 = 0.5 °C/s. With a duration of 20 s or
             // less it is N/A.
-            double rise = (hasEnd && hasAnchor && windowDur > 0) ? ((tAtFall - tAnchor) / windowDur) : double.NaN;
+            double rise = (hasEnd && hasAnchor && windowDur > 0) ? ((tEnd - tAnchor) / windowDur) : double.NaN;
             bool hasRate = !double.IsNaN(rise);
 
             // 起始温度
-            var startTemp = temp[startIdx];
-            double tStart = startTemp.HasValue ? startTemp.Value : double.NaN;
+            double tStart = temp[startIdx] ?? double.NaN;
             bool hasStartT = !double.IsNaN(tStart);
 
             // 写出
@@ -234,40 +231,40 @@ namespace CellTool.Engine
             sb.Append("# EndVoltage_V,").Append(Fmt(endVoltage)).Append('\n');
             sb.Append("# PadRows,").Append(pRows).Append('\n');
             sb.Append("# MaxTemp_C,").Append(hasMax ? Fmt(tMax) : "N/A").Append('\n');
-            sb.Append("# EndTemp_C,").Append(hasEnd ? Fmt(tAtFall) : "N/A").Append('\n');
+            sb.Append("# EndTemp_C,").Append(hasEnd ? Fmt(tEnd) : "N/A").Append('\n');
             sb.Append("# TempRiseRate_C_s,").Append(hasRate ? Fmt(rise) : "N/A").Append('\n');
             sb.Append("# StartTemp_C,").Append(hasStartT ? Fmt(tStart) : "N/A").Append('\n');
             sb.Append("# ============\n");
 
-            using (var fs = new StreamWriter(dst, false, new System.Text.UTF8Encoding(true)))
+            using (var w = new StreamWriter(dst, false, new System.Text.UTF8Encoding(true)))
             {
-                fs.NewLine = "\n";
+                w.NewLine = "\n";
                 // Header lines except the last go first, then the "# key,value" summary block,
                 // then the last header line (the column-name row) with an extra relative-time
                 // column.
-                for (int i = 0; i < headOut.Count - 1; i++) fs.WriteLine(headOut[i]);
-                fs.Write(sb.ToString());
+                for (int i = 0; i < headOut.Count - 1; i++) w.WriteLine(headOut[i]);
+                w.Write(sb.ToString());
                 // Every data row written below gets one more cell holding its Time minus
                 // startTime, left empty when Time was blank.
-                fs.WriteLine(headOut[headOut.Count - 1] + ",\"时间\"");
+                w.WriteLine(headOut[headOut.Count - 1] + ",\"时间\"");
                 int kept = 0;
                 bool earlyExit = false;
                 for (int k = 0; k < srcs.Length && !earlyExit; k++)
                 {
-                    using var fs2 = new StreamReader(srcs[k], System.Text.Encoding.UTF8, true);
+                    using var rd = new StreamReader(srcs[k], System.Text.Encoding.UTF8, true);
                     int skip = 0;
-                    while (skip < perFileHead[k] && fs2.ReadLine() != null) skip++;
+                    while (skip < perFileHead[k] && rd.ReadLine() != null) skip++;
                     int nb = 0;
-                    string? bln;
-                    while ((bln = fs2.ReadLine()) != null)
+                    string? line;
+                    while ((line = rd.ReadLine()) != null)
                     {
-                        var bc = bln.Split(',');
-                        if (bc.Length > 0 && bc[0].Trim().Equals("DataEnd", StringComparison.OrdinalIgnoreCase)) break;
+                        var cells = line.Split(',');
+                        if (cells.Length > 0 && cells[0].Trim().Equals("DataEnd", StringComparison.OrdinalIgnoreCase)) break;
                         int need = Math.Max(aCol, vCol);
                         // Short rows are skipped silently here and in LoadOne, so they never get a
                         // global index.
-                        if (bc.Length <= need) continue;
-                        var sc = Unq(bc[aCol]); var sv = Unq(bc[vCol]);
+                        if (cells.Length <= need) continue;
+                        var sc = Unq(cells[aCol]); var sv = Unq(cells[vCol]);
                         if (sc.Length == 0 || sv.Length == 0
                             || !double.TryParse(sc, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
                             || !double.TryParse(sv, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) continue;
@@ -281,20 +278,20 @@ namespace CellTool.Engine
                         // and the remaining files are not read.
                         if (gIdx > outEnd) { earlyExit = true; break; }
                         var sbRow = new System.Text.StringBuilder();
-                        for (int ci = 0; ci < bc.Length; ci++)
+                        for (int ci = 0; ci < cells.Length; ci++)
                         {
                             if (ci > 0) sbRow.Append(',');
-                            var cellU = Unq(bc[ci]);
-                            if (cellU.Length > 0 && double.TryParse(cellU, NumberStyles.Float, CultureInfo.InvariantCulture, out var dd0))
+                            var cell = Unq(cells[ci]);
+                            if (cell.Length > 0 && double.TryParse(cell, NumberStyles.Float, CultureInfo.InvariantCulture, out var num))
                             {
-                                sbRow.Append(Fmt(dd0));
+                                sbRow.Append(Fmt(num));
                             }
-                            else sbRow.Append(cellU);
+                            else sbRow.Append(cell);
                         }
                         sbRow.Append(',');
-                        var tval2 = tval[gIdx];
-                        if (tval2.HasValue) sbRow.Append(Fmt(tval2.Value - startTime));
-                        fs.WriteLine(sbRow.ToString());
+                        var rowT = tval[gIdx];
+                        if (rowT.HasValue) sbRow.Append(Fmt(rowT.Value - startTime));
+                        w.WriteLine(sbRow.ToString());
                     }
                     if (earlyExit) break;
                     // kept advances by the count LoadOne stored for this file, not by nb, so the
@@ -305,7 +302,7 @@ namespace CellTool.Engine
 
             string maxTStr = hasMax ? Fmt(tMax) : "N/A";
             string startTStr = hasStartT ? Fmt(tStart) : "N/A";
-            string endTStr = hasEnd ? Fmt(tAtFall) : "N/A";
+            string endTStr = hasEnd ? Fmt(tEnd) : "N/A";
             string anchorT = hasAnchor ? Fmt(tAnchor) : "N/A";
             string riseStr = hasRate ? Fmt(rise) : "N/A";
             string[] parts = new[] { "parts=", srcs.Length.ToString(),
@@ -391,15 +388,15 @@ namespace CellTool.Engine
                     if (tCol < cells.Length)
                     {
                         var ts = Unq(cells[tCol]);
-                        if (ts.Length > 0 && double.TryParse(ts, NumberStyles.Float, CultureInfo.InvariantCulture, out double tii))
-                            timeV = tii;
+                        if (ts.Length > 0 && double.TryParse(ts, NumberStyles.Float, CultureInfo.InvariantCulture, out double t))
+                            timeV = t;
                     }
                     double? tempV = null;
                     if (tmpCol >= 0 && tmpCol < cells.Length)
                     {
                         var temps = Unq(cells[tmpCol]);
-                        if (temps.Length > 0 && double.TryParse(temps, NumberStyles.Float, CultureInfo.InvariantCulture, out double temi))
-                            tempV = temi;
+                        if (temps.Length > 0 && double.TryParse(temps, NumberStyles.Float, CultureInfo.InvariantCulture, out double c))
+                            tempV = c;
                     }
                     cur.Add(a);
                     vol.Add(v);
@@ -496,8 +493,8 @@ namespace CellTool.Engine
                         || !double.TryParse(sc, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
                         || !double.TryParse(sv, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) continue;
                     if (tCol >= cells.Length) continue;
-                    var tc2 = Unq(cells[tCol]);
-                    if (tc2.Length == 0 || !double.TryParse(tc2, NumberStyles.Float, CultureInfo.InvariantCulture, out var tV)) continue;
+                    var ts = Unq(cells[tCol]);
+                    if (ts.Length == 0 || !double.TryParse(ts, NumberStyles.Float, CultureInfo.InvariantCulture, out var tV)) continue;
                     if (double.IsNaN(firstT)) firstT = tV;
                     else if (double.IsNaN(dt)) dt = tV - firstT;
                     lastT = tV;
