@@ -71,8 +71,8 @@ public static class Batch
             bool merged = false;
             foreach (var g in groups)
             {
-                string lastF = g[^1]; var lm = meta[lastF];
-                string firstF = g[0]; var fm = meta[firstF];
+                var lm = meta[g[^1]];
+                var fm = meta[g[0]];
                 // Tolerance is three sample steps, floored at 1e-6; an unknown step (NaN) falls
                 // back to 0.001. Example: Dt=0.01 gives thr=0.03, so a gap from -0.015 to 0.06
                 // still counts as continuous.
@@ -128,9 +128,9 @@ public static class Batch
             string dispName = Path.GetFileName(firstSrc);
             if (g.Count > 1)
             {
-                var base2 = new List<string>();
-                foreach (var f in g) base2.Add(Path.GetFileNameWithoutExtension(f));
-                dispName = string.Join(" ← ", base2);
+                var stems = new List<string>();
+                foreach (var f in g) stems.Add(Path.GetFileNameWithoutExtension(f));
+                dispName = string.Join(" ← ", stems);
             }
 
             // An existing file with the MaxTemp_C header is reused without reanalysis but is still
