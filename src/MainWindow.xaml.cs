@@ -115,12 +115,12 @@ namespace CellTool
             LogoLayer.Visibility = sel == NavHome ? Visibility.Visible : Visibility.Collapsed;
 
             var accent = (Brush)FindResource("BrushAccent");
-            var hover = (Brush)FindResource("BrushSelected");
+            var selected = (Brush)FindResource("BrushSelected");
             var transparent = Brushes.Transparent;
             foreach (var btn in new[] { NavHome, NavAnalyze, NavSplit, NavBatch, NavSummary, NavRename, NavBuild })
             {
                 bool isSel = btn == sel;
-                if (btn.Parent is Panel p) p.Background = isSel ? hover : transparent;
+                if (btn.Parent is Panel p) p.Background = isSel ? selected : transparent;
                 // A new brush is built for every unselected button on each click.
                 btn.Foreground = isSel ? accent : new SolidColorBrush(Color.FromRgb(0x33, 0x33, 0x33));
                 if (_bars.ContainsKey(btn))

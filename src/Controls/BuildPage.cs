@@ -14,8 +14,8 @@ public partial class BuildPage : UserControl
     private readonly string _configDir;
     private DispatcherTimer? _drain;
     private readonly Queue<string> _q = new();
-    public string? MemTplPath { get; private set; }
-    public string? MemSaveDir { get; private set; }
+    public string MemTplPath { get; private set; }
+    public string MemSaveDir { get; private set; }
 
     /// <summary>
     /// Each remembered file holds a single path as plain text, under LocalApplicationData\CellTool.
@@ -38,14 +38,14 @@ public partial class BuildPage : UserControl
     {
         var dlg = new System.Windows.Forms.FolderBrowserDialog();
         if (dlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-        { SaveDirBox.Text = dlg.SelectedPath; File.WriteAllText(MemSaveDir!, dlg.SelectedPath); }
+        { SaveDirBox.Text = dlg.SelectedPath; File.WriteAllText(MemSaveDir, dlg.SelectedPath); }
     }
 
     private void OpenBrowse_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new OpenFileDialog { Filter = "Excel 文件 (*.xlsx)|*.xlsx|所有文件 (*.*)|*.*" };
         if (dlg.ShowDialog(Window.GetWindow(this)) == true)
-        { TplBox.Text = dlg.FileName; File.WriteAllText(MemTplPath!, dlg.FileName); }
+        { TplBox.Text = dlg.FileName; File.WriteAllText(MemTplPath, dlg.FileName); }
     }
 
     private void CfgBrowse_Click(object sender, RoutedEventArgs e)
@@ -58,7 +58,7 @@ public partial class BuildPage : UserControl
     private void SavePath_Click(object sender, RoutedEventArgs e)
     {
         if (TplBox.Text.Trim().Length == 0) { Log("还没有模板文件。"); return; }
-        File.WriteAllText(MemTplPath!, TplBox.Text.Trim());
+        File.WriteAllText(MemTplPath, TplBox.Text.Trim());
         Log("已记住模板文件：" + TplBox.Text.Trim());
     }
 
@@ -68,7 +68,7 @@ public partial class BuildPage : UserControl
     private void ClearPath_Click(object sender, RoutedEventArgs e)
     {
         TplBox.Text = "";
-        try { if (File.Exists(MemTplPath)) File.Delete(MemTplPath!); } catch { }
+        try { if (File.Exists(MemTplPath)) File.Delete(MemTplPath); } catch { }
         Log("模板已清除。");
     }
 
